@@ -13,10 +13,10 @@ rm -rf "$build" && mkdir -p "$build" "$www/downloads/clients"
 cp -r "$here/client/." "$build/"
 mcs -nologo -out:"$build/system_ru/L2.exe" "$here/L2.cs"
 cp "$build/system_ru/L2.exe" "$build/system_en/L2.exe"
-# Over a megabyte, so that a download reports progress and can be stopped midway.
+# Over a megabyte, so that a download reports progress and can be stopped midway; stored, not deflated.
 mkdir -p "$build/textures" && head -c 3145728 /dev/urandom > "$build/textures/noise.utx"
 rm -f "$www/downloads/clients/zenrezo-client.zip"
-(cd "$build" && zip -q -r -fz "$www/downloads/clients/zenrezo-client.zip" .)
+(cd "$build" && zip -q -r -fz -n .utx "$www/downloads/clients/zenrezo-client.zip" .)
 
 # A self-signed certificate that the system and Mono trust (ca-certificates-mono syncs Mono's store).
 if [ ! -f "$crt" ]; then
