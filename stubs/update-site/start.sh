@@ -28,7 +28,7 @@ fi
 grep -q ' updates.example$' /etc/hosts || echo '127.0.0.1 updates.example' >> /etc/hosts
 
 cat > "$www/nginx.conf" <<CONF
-pid $www/nginx.pid;
+pid /run/updates.example.pid;
 events {}
 http {
     access_log off;
