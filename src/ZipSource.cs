@@ -177,7 +177,7 @@ namespace ObbeDor
                     {
                         break;
                     }
-                    string target = Path.Combine(root, entry.Name);
+                    string target = Inside(root, entry.Name);
                     unpacking(entry.Name);
                     if (entry.IsDirectory)
                     {
@@ -231,7 +231,7 @@ namespace ObbeDor
                 {
                     break;
                 }
-                string target = Path.Combine(root, entry.Name);
+                string target = Inside(root, entry.Name);
                 if (!entry.IsDirectory && !Intact(entry, target))
                 {
                     downloading(entry.Name);
@@ -243,6 +243,18 @@ namespace ObbeDor
                 progress(done, Entries.Count, entry.Name);
             }
             return restored;
+        }
+
+        // The entry's path under root; a name that leads out of root throws.
+        static string Inside(string root, string name)
+        {
+            string full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string target = Path.GetFullPath(Path.Combine(full, name));
+            if (!target.StartsWith(full, StringComparison.Ordinal))
+            {
+                throw new InvalidDataException(name + " lies outside " + root);
+            }
+            return target;
         }
 
         static bool Intact(ZipEntry entry, string target)

@@ -50,6 +50,33 @@ namespace ObbeDor
         }
 
         [Fact]
+        public void AnEntryOutsideTheRootIsNeitherInstalledNorRepaired()
+        {
+            string folder = Launcher.TempFolder();
+            string root = Path.Combine(folder, "client");
+            string zip = Path.Combine(folder, "zenrezo-client.zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                Put(archive, "../escape.txt", "outside");
+            }
+            using (ZipSource source = ZipSource.OpenFile(zip))
+            {
+                source.ReadIndex();
+                Assert.Throws<InvalidDataException>(delegate()
+                {
+                    source.Install(root, zip, null, delegate(string name) { },
+                        delegate(int done, int total, string name) { }, delegate() { return false; });
+                });
+                Assert.Throws<InvalidDataException>(delegate()
+                {
+                    source.Repair(root, delegate(string name) { },
+                        delegate(int done, int total, string name) { }, delegate() { return false; });
+                });
+            }
+            Assert.False(File.Exists(Path.Combine(folder, "escape.txt")));
+        }
+
+        [Fact]
         public void AFileThatIsNoZipFailsReadIndex()
         {
             string path = Path.Combine(Launcher.TempFolder(), "zenrezo-client.zip");
