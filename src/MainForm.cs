@@ -31,7 +31,7 @@ namespace ObbeDor
         bool english;
         string shown = "ready";
         string shownArg = "";
-        string barCode = "check";
+        string progressCode = "check";
         long fetchBase = -1;
         int fetchStamp;
 
@@ -101,7 +101,7 @@ namespace ObbeDor
             bar.Visible = true;
 
             langs.Picked += delegate(bool toEnglish) { SetEnglish(toEnglish); };
-            LayoutBar(browse, close, mini);
+            LayoutControls(browse, close, mini);
             ApplyLanguage();
 
             MinimumSize = Size;
@@ -160,7 +160,7 @@ namespace ObbeDor
         }
 
         // The promo image fills the top, folder and buttons sit on a dark deck below.
-        void LayoutBar(GameButton browse, GameButton close, GameButton mini)
+        void LayoutControls(GameButton browse, GameButton close, GameButton mini)
         {
             int deck = artHeight;
             status.SetBounds(28, deck + 14, ClientSize.Width - 56, 22);
@@ -270,7 +270,7 @@ namespace ObbeDor
             stop = false;
             running = true;
             counting = true;
-            barCode = code;
+            progressCode = code;
             fetchBase = -1;
             bar.Amount = 0;
             fetch.Enabled = false;
@@ -594,7 +594,7 @@ namespace ObbeDor
                     {
                         throw first;
                     }
-                    barCode = "fetch";
+                    progressCode = "fetch";
                     fetchBase = -1;
                     ClientFetch.Save(remoteUrl, size, zipPath, fresh,
                         delegate(long a, long b) { SetBytes(a, b); },
@@ -605,7 +605,7 @@ namespace ObbeDor
                         return;
                     }
                 }
-                barCode = "unpack";
+                progressCode = "unpack";
                 using (ZipSource source = ZipSource.OpenFile(zipPath))
                 {
                     try
@@ -687,7 +687,7 @@ namespace ObbeDor
             {
                 arg = arg + "  " + name;
             }
-            string code = barCode;
+            string code = progressCode;
             BeginInvoke(new Action(delegate
             {
                 bar.Amount = value;
