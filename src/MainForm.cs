@@ -72,10 +72,10 @@ namespace ObbeDor
             check.Width = 132;
             check.Click += delegate { StartRepair(); };
             playRu = new GameButton(face, over, down, "Играть RU");
-            playRu.Width = DeckHeight;
+            playRu.Width = 148;
             playRu.Click += delegate { Play("system_ru"); };
             playEn = new GameButton(face, over, down, "Играть EN");
-            playEn.Width = DeckHeight;
+            playEn.Width = 148;
             playEn.Click += delegate { Play("system_en"); };
             cancel = new GameButton(face, over, down, "Отмена");
             cancel.Width = 112;
