@@ -448,7 +448,7 @@ namespace ObbeDor
             {
                 string url = "https://updates.example/downloads/clients/zenrezo-client.zip";
                 string token = "";
-                long size = -1;
+                long size;
                 try { size = ClientFetch.Probe(url, out token); } catch (Exception) { size = -1; }
                 if (stop)
                 {
@@ -809,11 +809,11 @@ namespace ObbeDor
         {
             string free = arg;
             string need = "";
-            int bar = arg.IndexOf('|');
-            if (bar >= 0)
+            int pipe = arg.IndexOf('|');
+            if (pipe >= 0)
             {
-                free = arg.Substring(0, bar);
-                need = arg.Substring(bar + 1);
+                free = arg.Substring(0, pipe);
+                need = arg.Substring(pipe + 1);
             }
             return prefix + freeLabel + free + needLabel + need;
         }
