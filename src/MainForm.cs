@@ -384,8 +384,8 @@ namespace ObbeDor
         {
             try
             {
-                StringBuilder log = new StringBuilder();
-                long size = ZipSource.ProbeRemote("https://updates.example/downloads/clients/zenrezo-client.zip", log);
+                StringBuilder probeLog = new StringBuilder();
+                long size = ZipSource.ProbeRemote("https://updates.example/downloads/clients/zenrezo-client.zip", probeLog);
                 ZipSource source = null;
                 if (size > 0)
                 {
