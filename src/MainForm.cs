@@ -668,7 +668,7 @@ namespace ObbeDor
             }
             float value = (float)((double)got / all);
             string arg = ClientFetch.Volume(got) + " / " + ClientFetch.Volume(all) + speed;
-            BeginInvoke(new Action(delegate
+            Invoke(new Action(delegate
             {
                 bar.Amount = value;
                 Show("fetch", arg);
@@ -688,7 +688,7 @@ namespace ObbeDor
                 arg = arg + "  " + name;
             }
             string code = progressCode;
-            BeginInvoke(new Action(delegate
+            Invoke(new Action(delegate
             {
                 bar.Amount = value;
                 Show(code, arg);
@@ -743,7 +743,8 @@ namespace ObbeDor
             {
                 return;
             }
-            BeginInvoke(new Action(delegate
+            // Waits for the window: Mono runs a backlog of queued calls out of order.
+            Invoke(new Action(delegate
             {
                 bool final = code == "done" || code == "cancelled" || code == "missing" || code == "noclient"
                     || code == "noarchive" || code == "error" || code == "nospace" || code == "haveclient";
